@@ -126,6 +126,11 @@ namespace BpfStudio.Plugins.Licensing
         }
     }
 
+    /// <summary>
+    /// What a check concluded. Only Trial and Licensed allow saving.
+    /// </summary>
+    public enum LicenseState { Missing, Invalid, Expired, Trial, Licensed }
+
     public sealed class LicenseStatus
     {
         public LicenseStatus(LicenseState state, string message, LicenseInfo info = null)
