@@ -387,6 +387,7 @@ namespace BpfStudio.Plugins.Compiler
 
             private void Branch(JsonObject n, out string variables, out string activities)
             {
+                if (n == null) throw new BpfCompileException("a step is not an object");
                 string id = n["id"] != null ? Py(n["id"]) : null;
                 // A missing id leaves the branch's DisplayName empty, but its variables are still
                 // prefixed "undefined", as in "undefined_condition".

@@ -82,6 +82,7 @@ namespace BpfStudio.Plugins.Tests
         [Theory]
         [InlineData("{'__class':'Bogus:#a'}", "step type Bogus is not supported")]
         [InlineData("{'__class':'StageStep:#a'}", "a step has no stepLabels")]
+        [InlineData("{'__class':'ConditionStep:#a','steps':{'list':[1]}}", "a step is not an object")]
         [InlineData("{'__class':'ConditionStep:#a','steps':{'list':[{'conditionExpression':{'__class':'BinaryExpression','conditionOperatoroperator':99,'left':" + Field + "}}]}}",
             "condition operator 99 is not supported yet")]
         [InlineData("{'__class':'ConditionStep:#a','steps':{'list':[{'conditionExpression':{'__class':'BinaryExpression','conditionOperatoroperator':6,'left':" + Field + ",'right':[{'type':99}]}}]}}",
