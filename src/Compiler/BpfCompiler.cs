@@ -298,7 +298,7 @@ namespace BpfStudio.Plugins.Compiler
                 // The system step type "IdentifyContact" is written as "0". Any other value passes
                 // through as text, and a missing one becomes "None".
                 string st = Equals(n["systemStepType"], "IdentifyContact") ? "0" : Attr(Py(n["systemStepType"]));
-                string did = Attr(Py(n["id"]));
+                string displayName = Attr(Py(n["id"]));
                 // Action controls whose controlId ends in "_Step_N" are named "ControlStepN"
                 // regardless of the node's own id.
                 object cid = n["controlId"];
@@ -306,8 +306,8 @@ namespace BpfStudio.Plugins.Compiler
                 // Only action controls are renamed. A controlId such as "x_Step_12" gives the
                 // DisplayName "ControlStep12", whatever the node's id is. NormalizeControlNames
                 // later reduces it to "ControlStep". Flow controls keep their escaped id.
-                if (key == " x:Key=\"ActionControl\"" && dm.Success) did = "ControlStep" + dm.Groups[1].Value;
-                string open = "<Sequence" + key + " DisplayName=\"" + did + "\"><mcwb:Control ClassId=\"" + Attr(Py(n["classId"]))
+                if (key == " x:Key=\"ActionControl\"" && dm.Success) displayName = "ControlStep" + dm.Groups[1].Value;
+                string open = "<Sequence" + key + " DisplayName=\"" + displayName + "\"><mcwb:Control ClassId=\"" + Attr(Py(n["classId"]))
                     + "\" ControlDisplayName=\"" + Attr(n["controlDisplayName"]) + "\" ControlId=\"" + Attr(cid) + "\" ";
                 // A truthy dataFieldName is written as an attribute. Otherwise DataFieldName
                 // becomes a child element holding an empty string literal.
@@ -473,11 +473,11 @@ namespace BpfStudio.Plugins.Compiler
 
             public string Top(JsonObject expr)
             {
-                string csr = _bid + "_condition";
+                string conditionVariable = _bid + "_condition";
                 // The whole tree writes its result into "<bid>_condition". Variables() always
                 // declares it first.
-                Binary(expr, csr);
-                return csr;
+                Binary(expr, conditionVariable);
+                return conditionVariable;
             }
 
             private void Binary(JsonObject e, string output)
