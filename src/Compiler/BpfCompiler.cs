@@ -143,7 +143,7 @@ namespace BpfStudio.Plugins.Compiler
         private static string Text(object v) =>
             (v == null ? "" : Py(v)).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
 
-        private static string B(object v) => Truthy(v) ? "True" : "False";
+        private static string BoolText(object v) => Truthy(v) ? "True" : "False";
 
         private static List<object> Kids(JsonObject node)
         {
@@ -266,7 +266,7 @@ namespace BpfStudio.Plugins.Compiler
             private string EntityStep(JsonObject n) =>
                 ARef("Microsoft.Crm.Workflow.Activities.EntityComposite", IdDesc(n),
                     Collection(Nodes(Kids(n))) + XStr("RelationshipName", n["relationshipName"]) + XStr("AttributeName", n["attributeName"])
-                    + "<x:Boolean x:Key=\"IsClosedLoop\">" + B(n["isClosedLoop"]) + "</x:Boolean>");
+                    + "<x:Boolean x:Key=\"IsClosedLoop\">" + BoolText(n["isClosedLoop"]) + "</x:Boolean>");
 
             private string StageStep(JsonObject n) =>
                 ARef("Microsoft.Crm.Workflow.Activities.StageComposite", IdDesc(n),
@@ -276,7 +276,7 @@ namespace BpfStudio.Plugins.Compiler
             private string StepStep(JsonObject n) =>
                 ARef("Microsoft.Crm.Workflow.Activities.StepComposite", IdDesc(n),
                     Collection(Nodes(Kids(n))) + Labels(n) + XStr("ProcessStepId", n["stepStepId"])
-                    + "<x:Boolean x:Key=\"IsProcessRequired\">" + B(n["isProcessRequired"]) + "</x:Boolean>");
+                    + "<x:Boolean x:Key=\"IsProcessRequired\">" + BoolText(n["isProcessRequired"]) + "</x:Boolean>");
 
             /// <summary>
             /// The value is inserted as it stands, so callers must escape it first.
@@ -312,10 +312,10 @@ namespace BpfStudio.Plugins.Compiler
                 // A truthy dataFieldName is written as an attribute. Otherwise DataFieldName
                 // becomes a child element holding an empty string literal.
                 return Truthy(df)
-                    ? open + "DataFieldName=\"" + Attr(df) + "\" IsSystemControl=\"" + B(n["isSystemControl"])
-                        + "\" IsUnbound=\"" + B(n["isUnbound"]) + "\" SystemStepType=\"" + st + "\">"
+                    ? open + "DataFieldName=\"" + Attr(df) + "\" IsSystemControl=\"" + BoolText(n["isSystemControl"])
+                        + "\" IsUnbound=\"" + BoolText(n["isUnbound"]) + "\" SystemStepType=\"" + st + "\">"
                         + param + "</mcwb:Control></Sequence>"
-                    : open + "IsSystemControl=\"" + B(n["isSystemControl"]) + "\" IsUnbound=\"" + B(n["isUnbound"])
+                    : open + "IsSystemControl=\"" + BoolText(n["isSystemControl"]) + "\" IsUnbound=\"" + BoolText(n["isUnbound"])
                         + "\" SystemStepType=\"" + st + "\"><mcwb:Control.DataFieldName>" + Lit("")
                         + "</mcwb:Control.DataFieldName>" + param + "</mcwb:Control></Sequence>";
             }
@@ -381,7 +381,7 @@ namespace BpfStudio.Plugins.Compiler
                 return ARef("Microsoft.Crm.Workflow.Activities.ConditionSequence",
                     n["id"] != null ? Py(n["id"]) : null,
                     Collection(activities.ToString(), branches.ToString())
-                    + "<x:Boolean x:Key=\"ContainsElseBranch\">" + B(n["containsElsebranch"]) + "</x:Boolean>",
+                    + "<x:Boolean x:Key=\"ContainsElseBranch\">" + BoolText(n["containsElsebranch"]) + "</x:Boolean>",
                     "<mxswa:ActivityReference.Arguments><InArgument x:TypeArguments=\"x:Boolean\" x:Key=\"Wait\">False</InArgument></mxswa:ActivityReference.Arguments>");
             }
 
@@ -476,11 +476,11 @@ namespace BpfStudio.Plugins.Compiler
                 string conditionVariable = _bid + "_condition";
                 // The whole tree writes its result into "<bid>_condition". Variables() always
                 // declares it first.
-                Binary(expr, conditionVariable);
+                Condition(expr, conditionVariable);
                 return conditionVariable;
             }
 
-            private void Binary(JsonObject e, string output)
+            private void Condition(JsonObject e, string output)
             {
                 if (e == null) throw new BpfCompileException("a condition is not an object");
                 string typ = Cls(e);
@@ -531,13 +531,13 @@ namespace BpfStudio.Plugins.Compiler
                         // field to one value: b1_1 holds A's result, b1_2 and b1_3 hold A's
                         // operand and value, b1_4 holds B's result, and b1_5 and b1_6 hold B's
                         // operand and value.
-                        Binary(left, a1);
+                        Condition(left, a1);
                         string a2 = Var("x:Boolean");
                         if (right.Count == 0) throw new BpfCompileException("a condition has no right side");
                         // Only the first entry of "right" is used for a logical operator. Any
                         // further entries are ignored. The operand activities are added before the
                         // logical evaluation that reads their results.
-                        Binary(Obj(right[0]), a2);
+                        Condition(Obj(right[0]), a2);
                         _acts.Add(ARefArgs("Microsoft.Crm.Workflow.Activities.EvaluateLogicalCondition", "EvaluateLogicalCondition",
                             "<InArgument x:TypeArguments=\"mxsq:LogicalOperator\" x:Key=\"LogicalOperator\">" + o
                             + "</InArgument><InArgument x:TypeArguments=\"x:Boolean\" x:Key=\"LeftOperand\">[" + a1
